@@ -1,0 +1,8 @@
+namespace ZenveVia.Common.Tools.Logging;
+
+public class SystemCheckLogger : CustomLogger
+{
+    public SystemCheckLogger() : base("SystemCheckLogger")
+    {
+    }
+}

@@ -1,0 +1,33 @@
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+using System.Text;
+
+namespace ZenveVia.Common.Tools
+{
+    [DataContract]
+    public class ProcessOutput
+    {
+       public static readonly ProcessOutput Empty = new ProcessOutput();
+
+       [DataMember]
+       public List<ProcessOutputEntry> Entries { get; set; } = new List<ProcessOutputEntry>();
+
+       public StringBuilder ToString(StringBuilder builder, string normalPrefix = "", string errorPrefix = "")
+        {
+            foreach (var line in Entries)
+            {
+                switch (line.Kind)
+                {
+                    case ProcessOutputEntryKind.Output:
+                        builder.Append(normalPrefix).AppendLine(line.Text);
+                        break;
+                    case ProcessOutputEntryKind.Exception:
+                    case ProcessOutputEntryKind.BeforeError:
+                        builder.Append(errorPrefix).AppendLine(line.Text);
+                        break;
+                }
+            }
+            return builder;
+        }
+    }
+}

@@ -1,0 +1,17 @@
+using System.Diagnostics;
+using System.Runtime.Serialization;
+
+namespace ZenveVia.Common.Tools
+{
+    [DebuggerDisplay("{Kind} {Text}")]
+    [DataContract]
+    public class ProcessOutputEntry
+    {
+        [DataMember]
+        public ProcessOutputEntryKind Kind { get; set; }
+        [DataMember]
+        public string Text { get; set; }
+
+        public override string ToString() => Text;
+    }
+}

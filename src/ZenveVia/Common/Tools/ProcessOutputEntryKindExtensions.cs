@@ -1,0 +1,8 @@
+namespace ZenveVia.Common.Tools
+{
+    public static class ProcessOutputEntryKindExtensions
+    {
+        public static bool IsFailure(this ProcessOutputEntryKind kind) =>
+            kind == ProcessOutputEntryKind.Error || kind == ProcessOutputEntryKind.Exception;
+    }
+}

@@ -1,0 +1,8 @@
+namespace ZenveVia.Common.Tools.Serialization
+{
+    public enum ConcealmentTactic
+    {
+        Ignore = 0,
+        Mask
+    }
+}
