@@ -22,7 +22,7 @@ namespace ZenveVia.Common.Tools
                         builder.Append(normalPrefix).AppendLine(line.Text);
                         break;
                     case ProcessOutputEntryKind.Exception:
-                    case ProcessOutputEntryKind.BeforeError:
+                    case ProcessOutputEntryKind.Error:
                         builder.Append(errorPrefix).AppendLine(line.Text);
                         break;
                 }

@@ -40,6 +40,26 @@ namespace ZenveVia.Common.Tools.Logging
             logger.Write(Convert(logLevel), message);
         }
 
+        public void Write(Exception exception, string message, LogLevel logLevel)
+        {
+            if (logLevel < Level)
+            {
+                return;
+            }
+
+            logger.Write(Convert(logLevel), exception, message);
+        }
+
+        public void Write(string message, Type type, LogLevel logLevel)
+        {
+            Write(message, logLevel);
+        }
+
+        public void Write(Exception exception, string message, Type type, LogLevel logLevel)
+        {
+            Write(exception, message, logLevel);
+        }
+
         public LogLevel Level { get; set; }
         
         private static LogEventLevel Convert(LogLevel logLevel)

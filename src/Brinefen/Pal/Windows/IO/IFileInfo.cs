@@ -1,0 +1,6 @@
+namespace Brinefen.Pal.Windows.IO
+{
+    public interface IFileInfo : IFileSystemInfo
+    {
+    }
+}

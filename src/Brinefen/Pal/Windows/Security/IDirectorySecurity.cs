@@ -1,0 +1,6 @@
+namespace Brinefen.Pal.Windows.Security
+{
+    public interface IDirectorySecurity
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace ZenveVia.Common.Tools.Services.LocalFileCacheService
+{
+    public class CachedItemInfo
+    {
+    }
+}

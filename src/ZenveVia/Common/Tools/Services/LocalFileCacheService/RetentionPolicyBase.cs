@@ -1,0 +1,6 @@
+namespace ZenveVia.Common.Tools.Services.LocalFileCacheService
+{
+    public abstract class RetentionPolicyBase
+    {
+    }
+}
