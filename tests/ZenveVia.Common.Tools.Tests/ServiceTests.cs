@@ -85,6 +85,8 @@ namespace ZenveVia.Common.Tools.Tests
         {
             Assert.True(_services.IsInstalled("agent-svc").IsFailure);
             Assert.True(_services.IsRunning("agent-svc").IsFailure);
+            Assert.True(_services.IsDisabled("agent-svc").IsFailure);
+            Assert.True(_services.StopService("agent-svc", TimeSpan.FromSeconds(1)).IsFailure);
         }
     }
 }
