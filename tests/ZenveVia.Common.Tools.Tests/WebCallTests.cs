@@ -19,15 +19,27 @@ namespace ZenveVia.Common.Tools.Tests
     {
         private static readonly TimeSpan Delay = TimeSpan.FromMilliseconds(100);
 
+        // Keeps the calls by key, and in History what it was asked, in order, with the call's
+        // TimesTried and JSON at that moment.
         private sealed class MemoryStore : IBrinefenRegistryServiceBase
         {
             public readonly ConcurrentDictionary<Guid, WebCall> Calls = new();
 
+            public readonly ConcurrentQueue<(string Action, int TimesTried, string Json)> History = new();
+
             public Result<IEnumerable<WebCall>> GetPersistedWebCalls() => Result.Success<IEnumerable<WebCall>>(Calls.Values.ToList());
 
-            public void PersistWebCall(WebCall webCall) => Calls[webCall.Key] = webCall;
+            public void PersistWebCall(WebCall webCall)
+            {
+                Calls[webCall.Key] = webCall;
+                History.Enqueue(("persist", webCall.TimesTried, webCall.Json));
+            }
 
-            public void RemoveWebCall(WebCall webCall) => Calls.TryRemove(webCall.Key, out _);
+            public void RemoveWebCall(WebCall webCall)
+            {
+                Calls.TryRemove(webCall.Key, out _);
+                History.Enqueue(("remove", webCall.TimesTried, webCall.Json));
+            }
         }
 
         public class Sum
@@ -43,7 +55,8 @@ namespace ZenveVia.Common.Tools.Tests
 
         private static async Task Until(Func<bool> condition)
         {
-            for (var i = 0; i < 100 && !condition(); i++)
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            while (!condition() && DateTime.UtcNow < deadline)
             {
                 await Task.Delay(50);
             }
@@ -73,7 +86,7 @@ namespace ZenveVia.Common.Tools.Tests
             var result = await queue.TrySendJson($"http://127.0.0.1:{port}/", HttpMethod.Post, new { a = 1, b = 1 });
 
             Assert.True(result.IsFailure);
-            Assert.Equal("{\"a\":1,\"b\":1}", store.Calls.Values.Single().Json);
+            Assert.Equal(("persist", 1, "{\"a\":1,\"b\":1}"), store.History.First());
 
             using var server = SumServer(port);
             await Until(() => server.Bodies.Count == 1 && store.Calls.IsEmpty);
@@ -95,13 +108,21 @@ namespace ZenveVia.Common.Tools.Tests
         [Fact]
         public async Task CallIsDroppedAfterItsMaximumTries()
         {
+            const int maximumTimesTried = 2;
+            using var server = new LoopbackServer(LoopbackServer.FreePort(), (_, response) =>
+            {
+                response.StatusCode = 500;
+                return Array.Empty<byte>();
+            });
             var store = new MemoryStore();
-            using var queue = new PersistentWebCallQueue(store, 2, Delay);
+            using var queue = new PersistentWebCallQueue(store, maximumTimesTried, Delay);
 
-            await queue.TrySendJson($"http://127.0.0.1:{LoopbackServer.FreePort()}/", HttpMethod.Post, new { a = 1, b = 1 });
-            Assert.Single(store.Calls);
+            var result = await queue.TrySendJson(server.Url, HttpMethod.Post, new { a = 1, b = 1 });
 
-            await Until(() => store.Calls.IsEmpty);
+            Assert.True(result.IsFailure);
+            await Until(() => server.Bodies.Count == maximumTimesTried
+                && store.History.Select(entry => entry.Action).SequenceEqual(new[] { "persist", "remove" }));
+            Assert.Empty(store.Calls);
         }
 
         [Fact]

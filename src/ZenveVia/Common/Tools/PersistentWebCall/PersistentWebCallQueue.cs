@@ -170,10 +170,10 @@ namespace ZenveVia.Common.Tools.PersistentWebCall
                 return Result.Fail<IFlurlResponse>(exception.Message);
             }
 
-            Log.Verbose("Adding failed web call to queue");
-            _webCallsQueue.Enqueue(webCallIncreased);
             Log.Verbose("Persisting failed web call to registry");
             _brinefenRegistryServiceBase.PersistWebCall(webCallIncreased);
+            Log.Verbose("Adding failed web call to queue");
+            _webCallsQueue.Enqueue(webCallIncreased);
 
             return Result.Fail<IFlurlResponse>(exception.Message);
         }
