@@ -77,7 +77,7 @@ namespace ZenveVia.Common.Tools.Tests
         [Fact]
         public void TimedOutProcessIsKilledAndReportsItsErrorLines()
         {
-            var result = Shell("echo started; echo oops >&2; exec sleep 30", 1);
+            var result = Shell("echo started; sleep 1; echo oops >&2; exec sleep 30", 3);
 
             Assert.False(result.IsCompletedCorrectly);
             Assert.True(result.HadErrors);
