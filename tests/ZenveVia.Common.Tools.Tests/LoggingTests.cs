@@ -62,16 +62,9 @@ namespace ZenveVia.Common.Tools.Tests
 
             var directory = Logger.GetLogDirectory();
             var app = PathUtils.GetApplicationFileNameWithoutExtension();
-            var files = Directory.GetFiles(directory, app + ".OsPatching*.log");
-            try
-            {
-                Assert.Equal(PathUtils.ToProgramDataPath("logs"), directory);
-                Assert.NotEmpty(files);
-            }
-            finally
-            {
-                Array.ForEach(files, File.Delete);
-            }
+            // the file is left in place: test runs at once on this machine share it
+            Assert.Equal(PathUtils.ToProgramDataPath("logs"), directory);
+            Assert.NotEmpty(Directory.GetFiles(directory, app + ".OsPatching*.log"));
         }
 
         private LoggerConfiguration Remote(ElasticsearchServer server, string apiKey, string telemetryApiKey) =>
