@@ -13,7 +13,7 @@ namespace ZenveVia.Common.Tools.Tests
         [Fact]
         public void ExeRunnerRunsAndStartsPrograms()
         {
-            var result = new ExeRunner().Run("/bin/sh", new[] { "-c", "\"echo out; echo err >&2; exit 3\"" }, TimeSpan.FromSeconds(30));
+            var result = new ExeRunner().Run("/bin/sh", new[] { "-c", "echo out; echo err >&2; exit 3" }, TimeSpan.FromSeconds(30));
 
             Assert.True(result.IsSuccess);
             Assert.Contains(result.Value, e => e.Kind == ProcessOutputEntryKind.Output && e.Text == "out");
@@ -24,7 +24,7 @@ namespace ZenveVia.Common.Tools.Tests
             Assert.True(missing.IsFailure);
             Assert.Equal(ProcessOutputEntryKind.Exception, missing.Error.Single().Kind);
 
-            using var started = new ExeRunner().Start("/bin/sh", new[] { "-c", "\"exit 7\"" }).Value;
+            using var started = new ExeRunner().Start("/bin/sh", new[] { "-c", "exit 7" }).Value;
             Assert.True(started.WaitForExit(30_000));
             Assert.Equal(7, started.ExitCode);
         }

@@ -40,6 +40,9 @@ namespace ZenveVia.Common.Tools.Tests
 
             Assert.Equal(3, client.Channels.Count);
             Assert.Equal(3, new HashSet<IEcho>(client.Channels).Count);
+
+            Assert.ThrowsAny<CommunicationException>(() => client.Call(channel => channel.Echo("hi"), 1));
+            Assert.Equal(4, new HashSet<IEcho>(client.Channels).Count);
         }
 
         [Fact]

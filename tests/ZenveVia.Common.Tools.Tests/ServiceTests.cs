@@ -70,14 +70,14 @@ namespace ZenveVia.Common.Tools.Tests
         }
 
         [Fact]
-        public void FailureActionsParseInPairsAndKeepWhatParsedBeforeAFault()
+        public void FailureActionsParseInPairsOrNotAtAll()
         {
             var actions = ServicesUtils.ParseFailureActions("restart/60000/reboot/120000/none/0");
             Assert.Equal(new[] { SC_ACTION_TYPE.SC_ACTION_RESTART, SC_ACTION_TYPE.SC_ACTION_REBOOT, SC_ACTION_TYPE.SC_ACTION_NONE }, Array.ConvertAll(actions, a => a.Type));
             Assert.Equal(new[] { 60000u, 120000u, 0u }, Array.ConvertAll(actions, a => a.Delay));
 
-            Assert.Single(ServicesUtils.ParseFailureActions("restart/60000/restart"));
-            Assert.Single(ServicesUtils.ParseFailureActions("restart/60000/explode/1/none/0"));
+            Assert.Empty(ServicesUtils.ParseFailureActions("restart/60000/restart"));
+            Assert.Empty(ServicesUtils.ParseFailureActions("restart/60000/explode/1/none/0"));
         }
 
         [Fact]

@@ -127,7 +127,6 @@ namespace ZenveVia.Common.Tools
                                 {
                                     faulted++;
                                     Log.Error(ex, "Record processing failure.");
-                                    break;
                                 }
                             }
                             total++;

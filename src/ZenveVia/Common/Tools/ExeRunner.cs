@@ -9,11 +9,10 @@ namespace ZenveVia.Common.Tools
     {
         public Result<List<ProcessOutputEntry>, List<ProcessOutputEntry>> Run(string exePath, IEnumerable<string> parameters, TimeSpan timeout)
         {
-            var args = string.Join(" ", parameters);
             var execApp = ProcessUtils.ExecuteHiddenApp(new ExecuteHiddenAppInfo(exePath)
             {
                 FilePath = exePath,
-                Arguments = args,
+                ArgumentList = parameters,
                 Timeout = timeout,
                 OutputSizeLimit = 0
             });
@@ -32,8 +31,7 @@ namespace ZenveVia.Common.Tools
         {
             return Result.Try(() =>
             {
-                var args = string.Join(" ", parameters);
-                return ProcessUtils.StartHiddenApp(exePath, args, null);
+                return ProcessUtils.StartHiddenApp(exePath, parameters);
             });
         }
     }

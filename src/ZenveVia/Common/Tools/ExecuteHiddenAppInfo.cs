@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace ZenveVia.Common.Tools
 {
@@ -12,6 +13,9 @@ namespace ZenveVia.Common.Tools
         public string FilePath { get; set; }
 
         public string Arguments { get; set; }
+
+        /// <summary>Arguments passed one by one, as given, in place of <see cref="Arguments"/>.</summary>
+        public IEnumerable<string> ArgumentList { get; set; }
 
         public TimeSpan Timeout { get; set; } = System.Threading.Timeout.InfiniteTimeSpan;
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
 
@@ -19,7 +20,7 @@ namespace ZenveVia.Common.Tools
                 }
             }
 
-            using var process = new Process { StartInfo = CreateHiddenStartInfo(info.FilePath, info.Arguments, null) };
+            using var process = new Process { StartInfo = CreateHiddenStartInfo(info.FilePath, info.Arguments, null, info.ArgumentList) };
             process.StartInfo.RedirectStandardOutput = true;
             process.StartInfo.RedirectStandardError = true;
             process.OutputDataReceived += (_, args) => Collect(ProcessOutputEntryKind.Output, args.Data);
@@ -63,15 +64,28 @@ namespace ZenveVia.Common.Tools
             return Process.Start(CreateHiddenStartInfo(filePath, arguments, workingDirectory));
         }
 
-        private static ProcessStartInfo CreateHiddenStartInfo(string filePath, string arguments, string workingDirectory)
+        public static Process StartHiddenApp(string filePath, IEnumerable<string> argumentList)
         {
-            return new ProcessStartInfo(filePath, arguments ?? "")
+            return Process.Start(CreateHiddenStartInfo(filePath, null, null, argumentList));
+        }
+
+        private static ProcessStartInfo CreateHiddenStartInfo(string filePath, string arguments, string workingDirectory,
+            IEnumerable<string> argumentList = null)
+        {
+            var startInfo = new ProcessStartInfo(filePath, arguments ?? "")
             {
                 WorkingDirectory = workingDirectory ?? "",
                 UseShellExecute = false,
                 CreateNoWindow = true,
                 WindowStyle = ProcessWindowStyle.Hidden
             };
+
+            foreach (var argument in argumentList ?? Array.Empty<string>())
+            {
+                startInfo.ArgumentList.Add(argument);
+            }
+
+            return startInfo;
         }
     }
 }

@@ -195,7 +195,15 @@ namespace ZenveVia.Common.Tools
 
                 Log.Debug("Service {serviceName}, status is {status}", serviceName, sc.Status);
 
-                sc.Stop();
+                if (sc.Status == ServiceControllerStatus.StartPending)
+                {
+                    sc.WaitForStates(new[] { ServiceControllerStatus.Running, ServiceControllerStatus.Stopped }, timeout);
+                }
+
+                if (sc.Status != ServiceControllerStatus.StopPending && sc.Status != ServiceControllerStatus.Stopped)
+                {
+                    sc.Stop();
+                }
 
                 Log.Debug("Waiting for the service to stop {serviceName}", serviceName);
 
@@ -429,7 +437,8 @@ namespace ZenveVia.Common.Tools
                 return Result.Fail<bool>(result.Error);
             }
 
-            return Result.Ok(result.Value.IsBusy());
+            using ServiceController service = result.Value;
+            return Result.Ok(service.IsBusy());
         }
 
         public static bool IsBusy(this ServiceController service)
@@ -551,6 +560,7 @@ namespace ZenveVia.Common.Tools
             catch (Exception ex)
             {
                 Log.Error(ex, "{caller} failed to parse failure actions: {actions}", caller, actions);
+                return Array.Empty<SC_ACTION>();
             }
             return scActions.ToArray();
         }

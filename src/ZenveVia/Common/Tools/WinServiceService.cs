@@ -164,7 +164,10 @@ namespace ZenveVia.Common.Tools
             return CreateServiceController(serviceName)
                 .OnSuccess(serviceController =>
                 {
-                    return ServicesUtils.TryCheckIfDisabled(serviceController);
+                    using (serviceController)
+                    {
+                        return ServicesUtils.TryCheckIfDisabled(serviceController);
+                    }
                 });
         }
 
@@ -254,6 +257,7 @@ namespace ZenveVia.Common.Tools
             var start = startMode == StartMode.DelayedAuto ? SERVICE_START_TYPE.SERVICE_AUTO_START : (SERVICE_START_TYPE?)startMode ?? SERVICE_START_TYPE.SERVICE_AUTO_START;
 
             return ServicesUtils.CreateWindowsService(serviceName, displayName, commandLine, start)
+                .OnSuccess(() => startMode == StartMode.DelayedAuto ? EnableService(serviceName) : Result.Ok())
                 .OnFailureLog()
                 .OnFailureCompensate(() =>
                 {
@@ -401,7 +405,7 @@ namespace ZenveVia.Common.Tools
                                 .OnFailureLog()
                                 .OnFailureCompensate(() =>
                                 {
-                                    return ServicesUtils.SetDelayedAutostart(serviceName, true);
+                                    return ServicesUtils.SetDelayedAutostart(serviceName, startMode == StartMode.DelayedAuto);
                                 })
                                 .OnFailureCompensate(() =>
                                 {

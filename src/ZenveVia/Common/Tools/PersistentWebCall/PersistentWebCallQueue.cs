@@ -40,7 +40,7 @@ namespace ZenveVia.Common.Tools.PersistentWebCall
                 ? CancellationTokenSource.CreateLinkedTokenSource((CancellationToken)cancelToken, _ownCancelTokenSource.Token)
                 : _ownCancelTokenSource;
             _timerTask = Task.Factory.StartNew(() => PeriodicallyTryToSendFromQueue(_cancelTokenSource.Token),
-                TaskCreationOptions.LongRunning);
+                TaskCreationOptions.LongRunning).Unwrap();
 
         }
 
@@ -52,11 +52,11 @@ namespace ZenveVia.Common.Tools.PersistentWebCall
         public Task<Result<T>> TrySendReceiveJson<T>(string url, HttpMethod method, object @params = null)
         {
             return TrySendJsonImpl(url, method, @params)
-                .Map(httpResponseMessage =>
+                .Map(async httpResponseMessage =>
                 {
                     using (httpResponseMessage)
                     {
-                        return Task.FromResult(httpResponseMessage).ReceiveJson<T>();
+                        return await Task.FromResult(httpResponseMessage).ReceiveJson<T>();
                     }
                 });
         }

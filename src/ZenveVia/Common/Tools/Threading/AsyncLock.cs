@@ -12,13 +12,29 @@ namespace ZenveVia.Common.Tools.Threading
         public async Task<IDisposable> LockAsync(CancellationToken cancellationToken = default)
         {
             var (token, extra) = MakeLinkedCancellationToken(cancellationToken);
-            await _semaphore.WaitAsync(token).ConfigureAwait(false);
+            try
+            {
+                await _semaphore.WaitAsync(token).ConfigureAwait(false);
+            }
+            catch
+            {
+                extra?.Dispose();
+                throw;
+            }
             return new Unlock(this, extra);
         }
         public IDisposable Lock(CancellationToken cancellationToken = default)
         {
             var (token, extra) = MakeLinkedCancellationToken(cancellationToken);
-            _semaphore.Wait(token);
+            try
+            {
+                _semaphore.Wait(token);
+            }
+            catch
+            {
+                extra?.Dispose();
+                throw;
+            }
             return new Unlock(this, extra);
         }
 

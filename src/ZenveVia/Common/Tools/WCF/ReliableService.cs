@@ -45,16 +45,19 @@ namespace ZenveVia.Common.Tools.WCF
                     Serilog.Log.Warning($@"WCF call is failed by {iteration} attempt.
 {e.ToStringWithoutStack()}");
 
-                    if (iteration >= tryCount)
-                        throw;
-
                     try
                     {
                         (channel as ICommunicationObject)?.Close(CloseTimeout);
                     }
-                    catch { /* ignored */ }
+                    catch
+                    {
+                        (channel as ICommunicationObject)?.Abort();
+                    }
 
                     channel = default;
+
+                    if (iteration >= tryCount)
+                        throw;
                 }
 
                 Thread.Sleep(iteration * timeoutMilliseconds);
@@ -65,7 +68,14 @@ namespace ZenveVia.Common.Tools.WCF
         {
             if (channel != null)
             {
-                (channel as ICommunicationObject)?.Close();
+                try
+                {
+                    (channel as ICommunicationObject)?.Close();
+                }
+                catch
+                {
+                    (channel as ICommunicationObject)?.Abort();
+                }
                 (channel as IDisposable)?.Dispose();
                 channel = null;
             }
