@@ -26,7 +26,7 @@ namespace ZenveVia.Common.Tools.Logging
             
             logger = new LoggerConfiguration()
                 .MinimumLevel.Debug()
-                .WriteTo.File(logFilePath, outputTemplate:"{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level}] {Message}{NewLine}{Exception}", fileSizeLimitBytes: 1048576, shared: true, rollingInterval: RollingInterval.Day, retainedFileCountLimit: 5)
+                .WriteTo.File(logFilePath, outputTemplate:"{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level}] {Message}{NewLine}{Exception}", fileSizeLimitBytes: 1048576, shared: true, rollingInterval: RollingInterval.Day, retainedFileCountLimit: Logger.RetainedFileCountLimit)
                 .CreateLogger();
         }
 
