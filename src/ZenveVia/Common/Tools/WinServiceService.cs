@@ -231,7 +231,7 @@ namespace ZenveVia.Common.Tools
             Result<ServiceController> serviceControllerRes = CreateServiceController(serviceName);
             if (serviceControllerRes.IsFailure)
             {
-                return (Result)serviceControllerRes;
+                return serviceControllerRes;
             }
 
             using (var serviceController = serviceControllerRes.Value)

@@ -82,7 +82,7 @@ namespace ZenveVia.Common.Tools.WCF
 
             if (factory != null)
             {
-                (factory as ICommunicationObject)?.Close();
+                factory.Close();
                 (factory as IDisposable)?.Dispose();
                 factory = null;
             }
