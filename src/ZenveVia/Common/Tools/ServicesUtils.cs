@@ -460,11 +460,11 @@ namespace ZenveVia.Common.Tools
 
             if (service.StartType != ServiceStartMode.Automatic)
             {
-                Result create = TryChangeStartMode(service.ServiceName, ServiceStartMode.Automatic);
+                Result changeStartMode = TryChangeStartMode(service.ServiceName, ServiceStartMode.Automatic);
 
-                if (create.IsFailure)
+                if (changeStartMode.IsFailure)
                 {
-                    return create.MapError("Cannot set delayed autostart flag if the start mode is not already automatic.");
+                    return changeStartMode.MapError("Cannot set delayed autostart flag if the start mode is not already automatic.");
                 }
             }
 
@@ -506,14 +506,14 @@ namespace ZenveVia.Common.Tools
         {
             try
             {
-                using RegistryKey? newKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\" + serviceName, true);
+                using RegistryKey? serviceKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\" + serviceName, true);
 
-                if (newKey == null)
+                if (serviceKey == null)
                 {
                     return Result.Fail("Error setting DelayedAutostart for '" + serviceName + "'. The registry key is null.");
                 }
 
-                newKey.SetValue("DelayedAutostart", enable ? 1 : 0, RegistryValueKind.DWord);
+                serviceKey.SetValue("DelayedAutostart", enable ? 1 : 0, RegistryValueKind.DWord);
             }
             catch (Exception e)
             {
@@ -775,7 +775,7 @@ namespace ZenveVia.Common.Tools
         {
             BOOL ret;
 
-            IntPtr IpDescriptionStr = Marshal.StringToHGlobalUni(description);
+            IntPtr lpDescriptionStr = Marshal.StringToHGlobalUni(description);
 
             IntPtr lpInfo = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SERVICE_DESCRIPTIONW)));
 
@@ -783,7 +783,7 @@ namespace ZenveVia.Common.Tools
             {
                 Marshal.StructureToPtr(new SERVICE_DESCRIPTIONW
                 {
-                    lpDescription = new(IpDescriptionStr)
+                    lpDescription = new(lpDescriptionStr)
                 }, lpInfo, false);
 
                 using var handle = service.ServiceHandle;
@@ -809,7 +809,7 @@ namespace ZenveVia.Common.Tools
             {
                 // Free the allocated memory.
                 Marshal.FreeHGlobal(lpInfo);
-                Marshal.FreeHGlobal(IpDescriptionStr);
+                Marshal.FreeHGlobal(lpDescriptionStr);
             }
 
             return Result.Create(ret, "ChangeServiceConfig2 did not successfully set Description for '" + service.ServiceName + "'");
